@@ -34,8 +34,8 @@ namespace OPUSSIMLINK
 		}
 
 		/// <summary>
-		/// Only replaces an existing entry; an unknown ID is ignored, so new traffic must come in
-		/// through Add.
+		/// Only updates an existing entry, which keeps its atc_id and is_rotor; an unknown ID is
+		/// ignored, so new traffic must come in through Add.
 		/// </summary>
 		public static void Update( TrafficData td )
 		{
@@ -43,6 +43,8 @@ namespace OPUSSIMLINK
 
 			int index = Find( td.ID );
 			if ( index >= 0 ) {
+				td.atc_id = Traffic_List[ index ].atc_id;
+				td.is_rotor = Traffic_List[ index ].is_rotor;
 				Traffic_List[ index ] = td;
 			}
 		}

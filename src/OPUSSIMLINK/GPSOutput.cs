@@ -612,20 +612,20 @@ namespace OPUSSIMLINK
 
 			TimeSpan sec = DateTime.Now - DateTime.Today ;
 			// Seconds since local midnight, up to 86399. This needs 17 bits, so bit 16 goes into
-			// byte 2 and the low 15 bits go into bytes 3 and 4.
-			UInt16 t = (UInt16)sec.TotalSeconds;
+			// bit 7 of byte 2 and bits 15-0 go into bytes 3 and 4, low byte first.
+			UInt32 t = (UInt32)sec.TotalSeconds;
 
 			msg_data[0] = GDL90_HEARTBEAT_MSGID;		// heartbeat
 			// The status byte sets its top bit and its lowest bit.
 			msg_data[1] = 0x81;
-			if ( ( t & 0x8000 ) == 0 ) {
+			if ( ( t & 0x10000 ) == 0 ) {
 				msg_data[2] = 0;
 			}
 			else {
 				msg_data[2] = 0x80; // UTC time > 64K
 			}
 			msg_data[3] = (byte) ( t & 0x00FF );
-			msg_data[4] = (byte)( ( t & 0x7F00 ) >> 8 );
+			msg_data[4] = (byte)( ( t & 0xFF00 ) >> 8 );
 			msg_data[5] = 0;
 			msg_data[6] = 0;
 			msg_len = 7;

@@ -5,7 +5,7 @@ using System.Threading;
 using System.IO;
 using System.Runtime.InteropServices;
 using FSSYSTEM;
-using GeoidHeights;
+using GeoidHeightsDotNet;
 using Microsoft.FlightSimulator.SimConnect;
 
 namespace OPUSSIMLINK
@@ -86,8 +86,9 @@ namespace OPUSSIMLINK
             FSTrafficData.Initialise();
 
             // Settings are loaded before PositionForm so the saved coordinates are the ones used.
+            Find_OpusFSI_Path();
             Load_PUP();
-            FSSystem.PositionForm(this, ref form_xpos, ref form_ypos);
+            OPUS.OpusUtil.PositionForm(this, ref form_xpos, ref form_ypos);
 
             version_text = "Version " + String.Format("{0:F2}", VERSION) + " - " + RELEASED + " ";
             Caption_TextBox.Text = "Opus SimLink : " + version_text;
@@ -842,8 +843,7 @@ namespace OPUSSIMLINK
                     // flag says.
                     if (sim_elevation > 500.0) sim_on_ground = false;
                     sim_ground_speed = msfs.ground_speed;
-                    // The sign is dropped, so climb and descent give the same positive value.
-                    sim_vertical_speed = Math.Abs(msfs.vertical_speed);
+                    sim_vertical_speed = msfs.vertical_speed;
                     sim_heading = msfs.heading;
                     sim_data_updated = true;
                     }
