@@ -79,7 +79,7 @@ namespace OPUSSIMLINK
             initialising = true;
             // The count includes this process, so more than one means another copy is already
             // running.
-            if (System.Diagnostics.Process.GetProcessesByName("OPUSSIMLINK").Length > 1) Close();
+            if (System.Diagnostics.Process.GetProcessesByName("OPUSSIMLINK").Length > 1) { Close(); return; }
 
             opusform = this;
             GPSOutput.Set_Defaults();
@@ -121,7 +121,9 @@ namespace OPUSSIMLINK
         private void OpusForm_FormClosing(object sender, FormClosingEventArgs e)
             {
             // The timer is stopped before settings are read and saved so Supervisor does not run
-            // against the form while it closes.
+            // against the form while it closes. A second copy closes before it has a timer or
+            // settings, and leaves the first copy's settings file alone.
+            if (super_timer == null) return;
             super_timer.Stop();
 
             // The text box values are copied into GPSOutput before Save_PUP writes them.
