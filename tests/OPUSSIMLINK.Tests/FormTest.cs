@@ -27,6 +27,9 @@ namespace OPUSSIMLINK.Tests
             Environment.SetEnvironmentVariable("SIMCONNECT_STANDIN", null);
             Set(typeof(OpusForm), "start_minimised", false);
             Set(typeof(OpusForm), "disable_sim_link", false);
+            Set(typeof(OpusForm), "sim_timetag", default(DateTime));
+            Set(typeof(OpusForm), "sim_link", false);
+            Set(typeof(OpusForm), "device_link", false);
             OpusForm.disable_sim_traffic = false;
             OpusForm.form_xpos = OpusForm.form_ypos = -1;
             foreach (GPSOutput.GPSMode mode in Enum.GetValues(typeof(GPSOutput.GPSMode)))
