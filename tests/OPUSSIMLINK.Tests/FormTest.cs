@@ -82,5 +82,7 @@ namespace OPUSSIMLINK.Tests
         }
 
         public static void Set(Type type, string name, object value) { type.GetField(name, All).SetValue(null, value); }
+
+        public static object Get(Type type, string name) { return type.GetField(name, All).GetValue(null); }
     }
 }
