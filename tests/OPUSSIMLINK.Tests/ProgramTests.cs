@@ -77,6 +77,15 @@ namespace OPUSSIMLINK.Tests
             Assert.Equal(FormWindowState.Normal, form.WindowState);
         }
 
+        [Fact]
+        public void CopyClosingBeforeItStartedLeavesTheSettingsFileAlone()
+        {
+            Set(typeof(OpusForm), "super_timer", null);
+            using (OpusForm copy = new OpusForm())
+                Call(copy, "OpusForm_FormClosing", copy, new FormClosingEventArgs(CloseReason.UserClosing, false));
+            Assert.False(File.Exists(Dat));
+        }
+
         [Theory]
         [InlineData(-50, -50, false)]
         [InlineData(9000, 9000, false)]
