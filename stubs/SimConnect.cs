@@ -199,7 +199,10 @@ namespace Microsoft.FlightSimulator.SimConnect
 
 		private void Tick(object sender, EventArgs e)
 		{
-			if (!File.Exists(scenario_path))
+			string[] lines;
+			try { lines = File.ReadAllLines(scenario_path); }
+			catch (IOException) { lines = null; }
+			if (lines == null)
 			{
 				// The simulator has closed
 				timer.Stop();
@@ -210,7 +213,7 @@ namespace Microsoft.FlightSimulator.SimConnect
 				string new_aircraft;
 				bool new_paused;
 				Dictionary<uint, SimObject> new_objects;
-				Read_Scenario(File.ReadAllLines(scenario_path), out new_aircraft, out new_paused, out new_objects);
+				Read_Scenario(lines, out new_aircraft, out new_paused, out new_objects);
 				if (new_paused != paused) Send_Event(new_paused ? "Paused" : "Unpaused", 0);
 				if (new_aircraft != aircraft) { Send_Event("SimStop", 0); Send_Event("SimStart", 0); }
 				foreach (SimObject obj in new_objects.Values)
