@@ -21,14 +21,12 @@ namespace OPUSSIMLINK.Tests
         OpusForm Connect(params string[] lines)
         {
             Scenario(lines);
-            Environment_Scenario();
+            System.Environment.SetEnvironmentVariable("SIMCONNECT_STANDIN", scenario);
             Start();
             FSSystem.Toggle_Spy();
             Assert.True(Pump(() => Control<TextBox>("Sim_TextBox").Text == "Simulator Connected", 10));
             return form;
         }
-
-        static void Environment_Scenario() { System.Environment.SetEnvironmentVariable("SIMCONNECT_STANDIN", scenario); }
 
         static FSTrafficData.TrafficData Traffic(uint id) { return FSTrafficData.Traffic_List[FSTrafficData.Find(id)]; }
 
