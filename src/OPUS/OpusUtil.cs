@@ -19,8 +19,8 @@ namespace OPUS
 			Point p = new Point( xpos, ypos );
 			Screen[] screens = Screen.AllScreens;
 
-			if (p.X < 0) p.X = 0;
-			if (p.Y < 0) p.Y = 0;
+			if (p.X < SystemInformation.VirtualScreen.Left) p.X = SystemInformation.VirtualScreen.Left;
+			if (p.Y < SystemInformation.VirtualScreen.Top) p.Y = SystemInformation.VirtualScreen.Top;
 
 			// Check OS, win7=6.1, win8/10=6.2, server=6.3
 
@@ -78,17 +78,17 @@ namespace OPUS
 			if (!valid_location) {
 				// We are off the screen, put form on virtual screen
 				int sw = SystemInformation.PrimaryMonitorSize.Width;
-				// Uses the larger of the primary monitor and the virtual screen, so a form on a
-				// secondary monitor to the right is not pulled onto the primary.
-				if ( sw < SystemInformation.VirtualScreen.Width ) {
-					sw = SystemInformation.VirtualScreen.Width;
+				// Uses the further of the primary monitor's and the virtual screen's right edge, so a
+				// form on a secondary monitor to the right is not pulled onto the primary.
+				if ( sw < SystemInformation.VirtualScreen.Right ) {
+					sw = SystemInformation.VirtualScreen.Right;
 				}
 				int sh = SystemInformation.PrimaryMonitorSize.Height;
-				if ( sh < SystemInformation.VirtualScreen.Height ) {
-					sh = SystemInformation.VirtualScreen.Height;
+				if ( sh < SystemInformation.VirtualScreen.Bottom ) {
+					sh = SystemInformation.VirtualScreen.Bottom;
 				}
 				// Only the right and bottom edges are corrected here; the earlier clamp has
-				// already made the left and top edges non-negative.
+				// already kept the left and top edges inside the virtual screen.
 				if ( p.X + form.Width > sw ) {
 					p.X = sw - form.Width - 4;
 				}

@@ -522,7 +522,9 @@ namespace OPUSSIMLINK
 							lon += ",W,";
 						}
 
-						data = "GPGGA," + msg_timetag.Hour.ToString( "00" ) + msg_timetag.Minute.ToString( "00" ) + msg_timetag.Second.ToString( "00" ) + ",";
+						// NMEA time and date are UTC.
+						DateTime utc_timetag = msg_timetag.ToUniversalTime();
+						data = "GPGGA," + utc_timetag.Hour.ToString( "00" ) + utc_timetag.Minute.ToString( "00" ) + utc_timetag.Second.ToString( "00" ) + ",";
 						data = data + lat  + lon;
 						// Fix quality 1, 8 satellites and HDOP 1.0 are fixed values, and the geoid
 						// separation is always sent as 0.0.
@@ -532,12 +534,12 @@ namespace OPUSSIMLINK
 						Build_NMEA_Message( "GPGSA,A,3,01,02,03,04,05,06,07,08,,,,,1.0,1.0,1.0" );
 						Send_Message();
 
-						data = "GPRMC," + msg_timetag.Hour.ToString( "00" ) + msg_timetag.Minute.ToString( "00" ) + msg_timetag.Second.ToString( "00" ) + ",A," + lat + lon;
+						data = "GPRMC," + utc_timetag.Hour.ToString( "00" ) + utc_timetag.Minute.ToString( "00" ) + utc_timetag.Second.ToString( "00" ) + ",A," + lat + lon;
 						data = data + OpusForm.sim_ground_speed.ToString( "000.0", FSSystem.GB_Culture ) + ",";
 						data = data + OpusForm.sim_heading.ToString( "000.0", FSSystem.GB_Culture ) + ",";
 						// Year % 1000 gives the last two digits only while the year is between
 						// 2000 and 2099.
-						data = data + msg_timetag.Day.ToString( "00" ) + msg_timetag.Month.ToString( "00" ) + ( msg_timetag.Year % 1000 ).ToString( "00" ) + ",000.0,E";
+						data = data + utc_timetag.Day.ToString( "00" ) + utc_timetag.Month.ToString( "00" ) + ( utc_timetag.Year % 1000 ).ToString( "00" ) + ",000.0,E";
 						Build_NMEA_Message( data );
 						Send_Message();
 					}
@@ -610,8 +612,8 @@ namespace OPUSSIMLINK
 		{ 
 			// Add data
 
-			TimeSpan sec = DateTime.Now - DateTime.Today ;
-			// Seconds since local midnight, up to 86399. This needs 17 bits, so bit 16 goes into
+			TimeSpan sec = DateTime.UtcNow.TimeOfDay ;
+			// Seconds since midnight UTC, up to 86399. This needs 17 bits, so bit 16 goes into
 			// bit 7 of byte 2 and bits 15-0 go into bytes 3 and 4, low byte first.
 			UInt32 t = (UInt32)sec.TotalSeconds;
 
@@ -661,9 +663,9 @@ namespace OPUSSIMLINK
 
 			int alt;
 			// Pressure altitude in 25 ft steps from -1000 ft: (alt + 1000) / 25 equals 4094 * (alt
-			// + 1000) / 101350. 0 ft gives 40 and 5000 ft gives 242. Values above 4094 are sent as
+			// + 1000) / 102350. 0 ft gives 40 and 5000 ft gives 240. Values above 4094 are sent as
 			// 4095.
-			double lvl = ( 4094.0 * ( ( OpusForm.sim_altitude + 1000.0 ) / 101350.0 ) );
+			double lvl = ( 4094.0 * ( ( OpusForm.sim_altitude + 1000.0 ) / 102350.0 ) );
 			if (lvl < 0.0) {
 				alt = 0;
 			}
@@ -768,7 +770,7 @@ namespace OPUSSIMLINK
 			msg_data[10] = (byte)( ilon & 0x000000FF );
 
 			int alt;
-			double lvl = ( 4094.0 * ( ( td.altitude + 1000.0 ) / 101350.0 ) );
+			double lvl = ( 4094.0 * ( ( td.altitude + 1000.0 ) / 102350.0 ) );
 			if (lvl < 0.0) {
 				alt = 0;
 			}

@@ -648,6 +648,9 @@ namespace OPUSSIMLINK
                 {
                 if(FSSystem.Monitoring)
                     FSSystem.Show_Spy_Msg(MonitorDlg.Type.IPC, "Failed to Initialise Link with Simulator", "", ex.Message);
+                // The link is dropped so a retry starts on a new connection, without the handlers
+                // and definition fields already added.
+                SIM_Disconnect();
                 sim_initialised = false;
                 }
             return sim_initialised;

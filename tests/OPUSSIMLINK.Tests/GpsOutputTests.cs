@@ -11,6 +11,9 @@ namespace OPUSSIMLINK.Tests
 {
     public class GpsOutputTests : FormTest
     {
+        // Local time is set off UTC, so a local time sent where UTC belongs shows
+        public GpsOutputTests() { Environment.SetEnvironmentVariable("TZ", "Asia/Kolkata"); TimeZoneInfo.ClearCachedData(); }
+
         static void Simulator(float heading, float traffic_heading)
         {
             OpusForm.sim_connected = true;
@@ -116,9 +119,11 @@ namespace OPUSSIMLINK.Tests
 
                 byte[] heartbeat = messages[0];
                 int seconds = ((heartbeat[2] & 0x80) << 9) | heartbeat[3] | (heartbeat[4] << 8);
-                Assert.InRange((DateTime.Now - DateTime.Today).TotalSeconds - seconds, 0, 15);
+                Assert.InRange(DateTime.UtcNow.TimeOfDay.TotalSeconds - seconds, 0, 15);
+                Assert.Equal(140, (messages[1][11] << 4) | (messages[1][12] >> 4));   // (2500 ft + 1000 ft) / 25 ft
                 Assert.Equal(0x7E, messages[1][17]);
                 Assert.Equal(530, (messages[2][1] << 8) | messages[2][2]);   // (2500 ft + 46 m undulation) / 5 ft
+                Assert.Equal(200, (messages[3][11] << 4) | (messages[3][12] >> 4));
                 Assert.Equal(0x7D, messages[3][17]);
                 Assert.Equal("BAW123  ", Encoding.ASCII.GetString(messages[3], 19, 8));
             }
@@ -168,7 +173,8 @@ namespace OPUSSIMLINK.Tests
                         Assert.Equal(sum.ToString("X2"), line.Substring(star + 1));
                     }
                     Assert.Contains(",3330.000,S,07015.000,W,1,08,1.0,762.0,M,", lines[0]);
-                    Assert.Contains(",A,3330.000,S,07015.000,W,180.0,270.0,", lines[2]);
+                    Assert.Contains(",A,3330.000,S,07015.000,W,180.0,270.0," + DateTime.UtcNow.ToString("ddMMyy") + ",", lines[2]);
+                    Assert.InRange((DateTime.UtcNow.TimeOfDay - TimeSpan.ParseExact(lines[0].Substring(7, 6), "hhmmss", null)).TotalSeconds, 0, 15);
                 }
             }
             finally { server.Stop(); }

@@ -68,6 +68,19 @@ namespace OPUSSIMLINK.Tests
         }
 
         [Fact]
+        public void SettingsGoToTheInstallFolderOnAnotherDrive()
+        {
+            File.WriteAllText("d:\\OpusMSFS24\\OPUSSIMLINK.EXE", "");
+            try
+            {
+                Start();
+                form.Close();
+                Assert.True(File.Exists("d:\\OpusMSFS24\\OPUSSIMLINK.DAT"));
+            }
+            finally { File.Delete("d:\\OpusMSFS24\\OPUSSIMLINK.EXE"); File.Delete("d:\\OpusMSFS24\\OPUSSIMLINK.DAT"); }
+        }
+
+        [Fact]
         public void SettingsFileWithoutMarkerLeavesDefaults()
         {
             File.WriteAllBytes(Dat, new byte[] { 253, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1 });
