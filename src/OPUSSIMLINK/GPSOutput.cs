@@ -109,7 +109,7 @@ namespace OPUSSIMLINK
 				// we are running on Intel.
 
 				msg_crc_table = new UInt16[ 256 ];
-				msg_data = new byte[ 1024 ];
+				msg_data = new byte[ MAX_DATA_LENGTH ];
 				// CRC-CCITT lookup table using polynomial 0x1021, built most significant bit
 				// first, one entry per leading byte value.
 				for ( UInt16 i = 0; i < 256; i++ ) {
@@ -321,7 +321,7 @@ namespace OPUSSIMLINK
 		{
 			// Check if output required
 
-			if (gps_mode == 0)
+			if (gps_mode == GPSMode.None)
 				return;
 			
 			// Check if not initialised but required
