@@ -872,15 +872,15 @@ namespace OPUSSIMLINK
                 switch (recEvent.uEventID)
                     {
                     case (uint)EVENTS.OBJECT_ADDED:
-                        // Type 2 is handled as aircraft and type 3 as rotorcraft, matching the two
-                        // request IDs used here. All other object types are ignored.
-                        if (eObjType == 2)
+                        // Aircraft and helicopters are handled, matching the two request IDs used
+                        // here. All other object types are ignored.
+                        if (eObjType == (uint)SIMCONNECT_SIMOBJECT_TYPE.AIRCRAFT)
                             {
                             event_msg = "Traffic Added, Aircraft ID " + recEvent.dwData.ToString();
                             try { simconnect.RequestDataOnSimObject(DATA_REQUESTS.TRAFFIC_REQUEST_AIRCRAFT, DEFINITIONS.TRAFFIC_AIR_REQUEST, recEvent.dwData, SIMCONNECT_PERIOD.ONCE, 0, 0, 0, 0); }
                             catch (COMException ex) { if (FSSystem.Monitoring) FSSystem.Show_Spy_Msg(MonitorDlg.Type.IPC, "Failed to Request Traffic Aircraft Data", "", ex.Message); }
                             }
-                        else if (eObjType == 3)
+                        else if (eObjType == (uint)SIMCONNECT_SIMOBJECT_TYPE.HELICOPTER)
                             {
                             event_msg = "Traffic Added, Rotorcraft ID " + recEvent.dwData.ToString();
                             try { simconnect.RequestDataOnSimObject(DATA_REQUESTS.TRAFFIC_REQUEST_ROTORCRAFT, DEFINITIONS.TRAFFIC_AIR_REQUEST, recEvent.dwData, SIMCONNECT_PERIOD.ONCE, 0, 0, 0, 0); }
@@ -888,7 +888,7 @@ namespace OPUSSIMLINK
                             }
                         break;
                     case (uint)EVENTS.OBJECT_REMOVED:
-                        if (eObjType == 2 || eObjType == 3)
+                        if (eObjType == (uint)SIMCONNECT_SIMOBJECT_TYPE.AIRCRAFT || eObjType == (uint)SIMCONNECT_SIMOBJECT_TYPE.HELICOPTER)
                             {
                             // Removal applies only to aircraft and rotorcraft types, the same
                             // types that were added.
