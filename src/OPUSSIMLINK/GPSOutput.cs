@@ -495,10 +495,9 @@ namespace OPUSSIMLINK
 						// $GPGSA,A,3,01,02,03,04,05,06,07,08,,,,,1.0,1.0,1.0*31
 						// $GPRMC,212340,A,3723.3292,N,12202.6811,W,234.7,095.4,210119,000.0,E*76
 
-						double degrees = OpusForm.sim_latitude;
 						// Converts decimal degrees to the NMEA degrees-and-minutes form, e.g.
 						// -37.3888 becomes 37 and 23.328, written "3723.328,S".
-						int deg = (int)degrees;
+						int deg = (int)OpusForm.sim_latitude;
 						// The minutes are taken from the signed remainder and the sign is dropped
 						// with Math.Abs, so the hemisphere letter alone carries the sign.
 						float min = (float)( 60.0d * ( OpusForm.sim_latitude - deg ) ) ;
@@ -510,8 +509,7 @@ namespace OPUSSIMLINK
 							lat += ",S,";
 						}
 
-						degrees = OpusForm.sim_longitude;
-						deg = (int)degrees;
+						deg = (int)OpusForm.sim_longitude;
 						min = (float)( 60.0d * ( OpusForm.sim_longitude - deg ) ) ;
 						// Longitude uses three degree digits and latitude two, as NMEA requires.
 						string lon = Math.Abs( deg ).ToString( "D3" ) + Math.Abs( min ).ToString( "00.000", FSSystem.GB_Culture );

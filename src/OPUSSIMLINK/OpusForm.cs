@@ -753,7 +753,7 @@ namespace OPUSSIMLINK
             }
         static private void simconnect_OnRecvException(SimConnect sender, SIMCONNECT_RECV_EXCEPTION data)
             {
-            uint ex = (uint)data.dwException;
+            uint ex = data.dwException;
             if( FSSystem.Monitoring)
                 FSSystem.Show_Spy_Msg(MonitorDlg.Type.IPC, "Exception Received From Simulator", "", "Exception: " + ex.ToString());
             }
@@ -921,7 +921,7 @@ namespace OPUSSIMLINK
                 if (data.dwObjectID > 0 && data.dwObjectID != sim_user_aircraft_id)
                     {
                     TfcReqStruct resp = (TfcReqStruct)data.dwData[0];
-                    FSTrafficData.TrafficData update; update = new FSTrafficData.TrafficData();
+                    FSTrafficData.TrafficData update = new FSTrafficData.TrafficData();
                     update.is_rotor = (data.dwRequestID == (uint)DATA_REQUESTS.TRAFFIC_REQUEST_ROTORCRAFT);
                     update.ID = data.dwObjectID;
                     update.latitude = resp.latitude;
@@ -967,7 +967,7 @@ namespace OPUSSIMLINK
                 if (data.dwObjectID > 0 && data.dwObjectID != sim_user_aircraft_id)
                     {
                     TfcReqStruct resp = (TfcReqStruct)data.dwData[0];
-                    FSTrafficData.TrafficData update; update = new FSTrafficData.TrafficData();
+                    FSTrafficData.TrafficData update = new FSTrafficData.TrafficData();
                     update.is_rotor = (data.dwRequestID == (uint)DATA_REQUESTS.TRAFFIC_REQUEST_ROTORCRAFT);
                     update.ID = data.dwObjectID;
                     update.latitude = resp.latitude;
@@ -996,7 +996,7 @@ namespace OPUSSIMLINK
                 if (data.dwObjectID > 0 && data.dwObjectID != sim_user_aircraft_id)
                     {
                     TfcUpdStruct resp = (TfcUpdStruct)data.dwData[0];
-                    FSTrafficData.TrafficData update; update = new FSTrafficData.TrafficData();
+                    FSTrafficData.TrafficData update = new FSTrafficData.TrafficData();
                     update.ID = data.dwObjectID;
                     update.latitude = resp.latitude;
                     update.longitude = resp.longitude;
